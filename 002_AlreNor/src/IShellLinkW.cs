@@ -9,6 +9,7 @@ using System.Text;
 using Microsoft.Win32;
 
 namespace AlreNor{
+[ComImport,Guid("00021401-0000-0000-C000-000000000046")] class ShellLinkObject{}
 /// <summary>
 /// ComImport interfaces are called through the vtable by position, so these methods must stay in
 /// exactly this order; adding, removing or reordering one breaks every later call.

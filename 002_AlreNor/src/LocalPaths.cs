@@ -53,7 +53,7 @@ namespace AlreNor
             {
                 return Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
-                    "AST Domasni Smetki", "Doma-Smetki.html");
+                    "PELNELIN Domasni Smetki", "Doma-Smetki.html");
             }
         }
         /// <summary>
