@@ -1,5 +1,6 @@
 // Starts the built programs under Mono as the README does, each with a temporary HOME, and
 // answers their dialogs under Xvfb.
+const { after } = require('node:test');
 const { spawn, spawnSync, execFileSync } = require('node:child_process');
 const fs = require('node:fs');
 const os = require('node:os');
@@ -20,8 +21,12 @@ const root = home => path.join(home, '.local/share/Evritec/Doma');
 
 // Programs run from the HOME folder: Mono has no Start menu folder, so the installer's menu
 // shortcut goes to AlreNor/ under the current folder.
-function mono(home, args, options = {}) {
-  return spawn('mono', args, { cwd: home, env: env(home), stdio: ['pipe', 'pipe', 'inherit'], ...options });
+const started = [];
+after(() => started.forEach(child => child.kill()));
+function mono(home, args) {
+  const child = spawn('mono', args, { cwd: home, env: env(home), stdio: ['pipe', 'pipe', 'inherit'] });
+  started.push(child);
+  return child;
 }
 
 // Runs C# statements against Setup.exe (the installer's own engine) and returns what they print.
@@ -49,10 +54,11 @@ function windows(title) {
   return tree.split('\n').filter(l => l.includes('"' + title + '"')).map(l => String(parseInt(l.trim().split(' ')[0], 16)));
 }
 
-// Waits for a window with that title, focuses it and presses Return (its default button).
+// Waits for a window with that title to show, focuses it and presses Return (its default button).
 async function pressReturn(title) {
-  const id = await until('window ' + title, () => windows(title)[0]);
-  execFileSync('xdotool', ['windowfocus', '--sync', id, 'key', 'Return']);
+  await until('window ' + title, () => windows(title).some(id => {
+    try { execFileSync('xdotool', ['windowfocus', '--sync', id, 'key', 'Return'], { stdio: 'ignore' }); return true; } catch { return false; }
+  }));
 }
 
 function exited(child) {
