@@ -84,6 +84,13 @@ static char *utf8_name(const WCHAR *name) {
     return result;
 }
 
+static FILE *open_named(const WCHAR *name, const char *mode) {
+    char *path = utf8_name(name);
+    FILE *f = path ? fopen(path, mode) : NULL;
+    free(path);
+    return f;
+}
+
 static int same(const GUID *a, const GUID *b) { return memcmp(a, b, sizeof(GUID)) == 0; }
 
 /* IUnknown */
@@ -121,9 +128,7 @@ static HRESULT SetPath(void *self, const WCHAR *s) { return keep(self, PATH, s);
 /* IPersistFile */
 static HRESULT Load(void *self, const WCHAR *name, uint32_t mode) {
     Link *l = from_persist(self);
-    char *path = utf8_name(name);
-    FILE *f = path ? fopen(path, "rb") : NULL;
-    free(path);
+    FILE *f = open_named(name, "rb");
     if (!f) return E_FILE_NOT_FOUND;
     char magic[4];
     HRESULT hr = fread(magic, 1, 4, f) == 4 && !memcmp(magic, MAGIC, 4) ? S_OK : E_FAIL;
@@ -140,9 +145,7 @@ static HRESULT Load(void *self, const WCHAR *name, uint32_t mode) {
 }
 static HRESULT Save(void *self, const WCHAR *name, int remember) {
     Link *l = from_persist(self);
-    char *path = utf8_name(name);
-    FILE *f = path ? fopen(path, "wb") : NULL;
-    free(path);
+    FILE *f = open_named(name, "wb");
     if (!f) return E_FAIL;
     static const WCHAR empty = 0;
     int ok = fwrite(MAGIC, 1, 4, f) == 4;
