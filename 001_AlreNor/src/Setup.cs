@@ -344,7 +344,7 @@ namespace AlreNor
         CheckBox desktop, launch, reminder; Button install; Label state;
         public SetupForm()
         {
-            Text = "Дома — инсталација 0.5.0"; ClientSize = new Size(570, 470); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
+            Text = "Дома — инсталација " + InstallerEngine.Version; ClientSize = new Size(570, 470); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
             BackColor = Color.FromArgb(250, 247, 242); Font = new Font("Segoe UI", 10F); AutoScaleMode = AutoScaleMode.Dpi;
             // The Icon is cloned so it stays usable after the stream it was read from is disposed.
             using (MemoryStream stream = new MemoryStream(InstallerEngine.Resource("DomaIcon"))) Icon = (Icon)new Icon(stream).Clone();

@@ -77,8 +77,8 @@ namespace AlreNor
             return 0;
         }
         static string RunValue(){
-            using(var k=Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
-                return k==null?null:k.GetValue("AlreNor") as string;
+            using(var k=Registry.CurrentUser.OpenSubKey(LocalPaths.RunKey))
+                return k==null?null:k.GetValue(LocalPaths.RunName) as string;
         }
         public static bool Autostart(){
             string r=RunValue();

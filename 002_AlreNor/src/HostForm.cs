@@ -33,7 +33,7 @@ internal class HostForm:Form{
    // Saved bounds are used only if they meet the minimum size and overlap some screen's work area.
    // A window saved on a detached monitor therefore opens centred, and any read or parse failure
    // also falls back to centring.
-   if(r.Width>=380&&r.Height>=520&&Array.Exists(System.Windows.Forms.Screen.AllScreens,x=>x.WorkingArea.IntersectsWith(r))){StartPosition=FormStartPosition.Manual;Bounds=r;if(p.Length>4&&p[4]=="max")WindowState=FormWindowState.Maximized;}
+   if(r.Width>=MinimumSize.Width&&r.Height>=MinimumSize.Height&&Array.Exists(System.Windows.Forms.Screen.AllScreens,x=>x.WorkingArea.IntersectsWith(r))){StartPosition=FormStartPosition.Manual;Bounds=r;if(p.Length>4&&p[4]=="max")WindowState=FormWindowState.Maximized;}
   }catch{}
   FormClosing+=(s,e)=>{
    // When the window is maximized or minimized, RestoreBounds holds the normal rectangle, so the
@@ -66,7 +66,7 @@ internal class HostForm:Form{
    core.Settings.AreDevToolsEnabled=false;core.Settings.IsStatusBarEnabled=false;core.Settings.IsPasswordAutosaveEnabled=false;core.Settings.IsGeneralAutofillEnabled=false;
    // Pages are served from the program folder through a virtual host, and Deny keeps other origins
    // from loading its files.
-   core.SetVirtualHostNameToFolderMapping("doma.example",dir,CoreWebView2HostResourceAccessKind.Deny);
+   core.SetVirtualHostNameToFolderMapping(DomaHost.Host,dir,CoreWebView2HostResourceAccessKind.Deny);
    string adapter;using(var rd=new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("DomaWindowsAdapter"),System.Text.Encoding.UTF8))adapter=rd.ReadToEnd();
    await core.AddScriptToExecuteOnDocumentCreatedAsync(adapter);
    core.WebMessageReceived+=OnMessage;
@@ -89,8 +89,8 @@ internal class HostForm:Form{
    core.NewWindowRequested+=(s,e)=>{e.Handled=true;DomaHost.External(e.Uri);};
    // Only absolute http, https and mailto addresses for other hosts are cancelled and passed to
    // DomaHost.External; other schemes and the virtual host load in place.
-   core.NavigationStarting+=(s,e)=>{Uri u;if(Uri.TryCreate(e.Uri,UriKind.Absolute,out u)&&(u.Scheme=="http"||u.Scheme=="https"||u.Scheme=="mailto")&&u.Host!="doma.example"){e.Cancel=true;DomaHost.External(e.Uri);}};
-   core.Navigate("https://doma.example/Doma-Smetki.html");
+   core.NavigationStarting+=(s,e)=>{Uri u;if(Uri.TryCreate(e.Uri,UriKind.Absolute,out u)&&(u.Scheme==Uri.UriSchemeHttp||u.Scheme==Uri.UriSchemeHttps||u.Scheme==Uri.UriSchemeMailto)&&u.Host!=DomaHost.Host){e.Cancel=true;DomaHost.External(e.Uri);}};
+   core.Navigate("https://"+DomaHost.Host+"/Doma-Smetki.html");
   }catch(Exception ex){
    MessageBox.Show("Прозорецот на програмата не може да се стартува.\n\n"+ex.Message+"\n\nПотребен е Microsoft Edge WebView2 Runtime (вграден во Windows 10 и 11).","Дома — домашни сметки",MessageBoxButtons.OK,MessageBoxIcon.Warning);
    Close();

@@ -21,8 +21,7 @@ namespace AlreNor
     {
         public const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
         /// <summary>
-        /// Name of the value under RunKey. The host reads this same value directly, so both must
-        /// stay in step.
+        /// Name of the value under RunKey; the host reads it through these two names as well.
         /// </summary>
         public const string RunName = "AlreNor";
         /// <summary>
