@@ -308,9 +308,9 @@ namespace AlreNor
             // Deleting the legacy file and reinstalling checks that the saved pointer still leads
             // to a restored copy.
             File.Delete(legacy); InstallFiles(legacyRoot, legacy); if (!File.Exists(legacy)) throw new Exception("Legacy restore failed");
-            string shortcut = Path.Combine(testRoot, "Кратенка за проверка.lnk"), target2 = Path.Combine(fresh, "App", "Doma.exe");
-            Shortcuts.Make(shortcut, target2, Path.Combine(fresh, "App", "Doma.ico"));
-            if (!LocalPaths.Same(Shortcuts.ReadTarget(shortcut), target2)) throw new Exception("Shortcut target failed");
+            string shortcut = Path.Combine(testRoot, "Кратенка за проверка.lnk"), launcher = Path.Combine(fresh, "App", "Doma.exe");
+            Shortcuts.Make(shortcut, launcher, Path.Combine(fresh, "App", "Doma.ico"));
+            if (!LocalPaths.Same(Shortcuts.ReadTarget(shortcut), launcher)) throw new Exception("Shortcut target failed");
             string userFile = Path.Combine(fresh, "App", "keep-me.txt"); File.WriteAllText(userFile, "user-file");
             LocalPaths.RemoveAppFiles(fresh);
             if (!File.Exists(userFile) || File.ReadAllText(data) != "keep-records" || !File.Exists(legacy)) throw new Exception("Removal lost user data");

@@ -104,24 +104,24 @@ namespace AlreNor
             // The marker holds the date of the last notice in yyyy-MM-dd form. A scheduled check
             // that finds today's date shows nothing, while --check-now always goes ahead.
             if(!now&&File.Exists(mark)&&File.ReadAllText(mark).Trim()==today)return 0;
-            var reg=new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string,object>>(File.ReadAllText(snap,Encoding.UTF8));
+            var json=new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string,object>>(File.ReadAllText(snap,Encoding.UTF8));
             var lines=new System.Collections.Generic.List<Tuple<int,string>>();
             // The snapshot must have an "items" array whose objects carry "due" as yyyy-MM-dd,
             // "days" as the warning window and "t" as the title. Entries with a bad date are
             // skipped.
-            var arr=reg["items"] as System.Collections.ArrayList;if(arr==null)return 0;
-            foreach(var raw in arr){
-                var d = raw as System.Collections.Generic.Dictionary<string,object>; if(d==null)continue;
+            var items=json["items"] as System.Collections.ArrayList;if(items==null)return 0;
+            foreach(var raw in items){
+                var item = raw as System.Collections.Generic.Dictionary<string,object>; if(item==null)continue;
                 DateTime due;
-                if(!DateTime.TryParseExact(Convert.ToString(d["due"]),"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out due))continue;
+                if(!DateTime.TryParseExact(Convert.ToString(item["due"]),"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out due))continue;
                 // Days from today to the due date, negative when overdue. A bill due the day after
                 // tomorrow gives 2, one due yesterday gives -1.
-                int dd=(int)(due-DateTime.Today).TotalDays;
+                int distance=(int)(due-DateTime.Today).TotalDays;
                 // The window is clamped to 0..30. An overdue bill has a negative distance, so it
                 // always qualifies. With days 3, a bill 2 days away is listed and one 5 days away
                 // is not.
-                int days=Math.Max(0,Math.Min(30,Convert.ToInt32(d["days"])));
-                if(dd<=days) lines.Add(Tuple.Create(dd,Convert.ToString(d["t"])));
+                int days=Math.Max(0,Math.Min(30,Convert.ToInt32(item["days"])));
+                if(distance<=days) lines.Add(Tuple.Create(distance,Convert.ToString(item["t"])));
             }
             if(lines.Count==0)return 0;
             // Ascending order puts the most overdue bills first, then those due soonest.
@@ -132,7 +132,7 @@ namespace AlreNor
             string body=string.Join("\n",lines.Take(3).Select(x=>"• "+(x.Item2.Length>40?x.Item2.Substring(0,40)+"…":x.Item2)+" — "+When(x.Item1)))+(lines.Count>3?"\n и уште "+(lines.Count-3)+"…":"");
             string hdr=lines.Count==1?"Дома: 1 сметка за плаќање":"Дома: "+lines.Count+" сметки за плаќање";
             // Update the marker before showing the UI, so a user
-            // dismissing/restarting the attendant immediately cannot get a second copy.
+            // dismissing/restarting the reminder immediately cannot get a second copy.
             LocalPaths.Atomic(mark,Encoding.UTF8.GetBytes(today));
             Application.EnableVisualStyles();
             using(var icon=new NotifyIcon{Icon=Icon.ExtractAssociatedIcon(Exe),Text="Дома — домашни сметки",Visible=true}){

@@ -38,8 +38,8 @@ internal class HostForm:Form{
   FormClosing+=(s,e)=>{
    // When the window is maximized or minimized, RestoreBounds holds the normal rectangle, so the
    // next start restores that and maximizes only because of the ",max" flag.
-   try{var state=WindowState==FormWindowState.Normal?Bounds:RestoreBounds;
-    LocalPaths.Atomic(Place,System.Text.Encoding.UTF8.GetBytes(state.X+","+state.Y+","+state.Width+","+state.Height+(WindowState==FormWindowState.Maximized?",max":"")));
+   try{var bounds=WindowState==FormWindowState.Normal?Bounds:RestoreBounds;
+    LocalPaths.Atomic(Place,System.Text.Encoding.UTF8.GetBytes(bounds.X+","+bounds.Y+","+bounds.Width+","+bounds.Height+(WindowState==FormWindowState.Maximized?",max":"")));
    }catch{}
   };
   web=new WebView2{Dock=DockStyle.Fill,DefaultBackgroundColor=BackColor};Controls.Add(web);
@@ -73,7 +73,7 @@ internal class HostForm:Form{
    core.DownloadStarting+=(s,e)=>{
     // The deferral keeps the download pending while the save dialog runs on the UI thread after
     // this handler returns. Disposing it in finally completes it even if the dialog throws.
-    var wait=e.GetDeferral();
+    var deferral=e.GetDeferral();
     BeginInvoke((Action)(()=>{
      try{
       string name=Path.GetFileName(e.ResultFilePath),ext=Path.GetExtension(name).TrimStart('.').ToLowerInvariant();
@@ -83,7 +83,7 @@ internal class HostForm:Form{
        Filter=(ext.Length>0?ext.ToUpperInvariant()+" (*."+ext+")|*."+ext+"|":"")+"Сите датотеки (*.*)|*.*",OverwritePrompt=true,Title="Зачувај датотека"}){
        if(d.ShowDialog(this)==DialogResult.OK){e.ResultFilePath=d.FileName;e.Handled=true;}else{e.Cancel=true;}
       }
-     }finally{wait.Dispose();}
+     }finally{deferral.Dispose();}
     }));
    };
    core.NewWindowRequested+=(s,e)=>{e.Handled=true;DomaHost.External(e.Uri);};
