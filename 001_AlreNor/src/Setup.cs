@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -159,7 +160,7 @@ namespace AlreNor
     public static class InstallerEngine
     {
         public const string Version = "0.5.0";
-        static readonly System.Collections.Generic.Dictionary<string,string> Payload = new System.Collections.Generic.Dictionary<string,string> {
+        static readonly Dictionary<string,string> Payload = new Dictionary<string,string> {
             {"Doma.exe","DomaLauncher"},{"Doma-Smetki.html","DomaHtml"},{"Doma.ico","DomaIcon"},{"Upatstvo.txt","DomaGuide"},
             {"Microsoft.Web.WebView2.Core.dll","DomaWv2Core"},{"Microsoft.Web.WebView2.WinForms.dll","DomaWv2Forms"},
             {"x64\\WebView2Loader.dll","DomaWv2X64"},{"x86\\WebView2Loader.dll","DomaWv2X86"},{"arm64\\WebView2Loader.dll","DomaWv2Arm64"}};
@@ -183,7 +184,7 @@ namespace AlreNor
         /// </summary>
         public static void Verify()
         {
-            var manifest = new System.Collections.Generic.Dictionary<string,string>();
+            var manifest = new Dictionary<string,string>();
             string text = Encoding.UTF8.GetString(Resource("DomaHashes"));
             foreach (string line in text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {

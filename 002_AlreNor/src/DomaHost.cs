@@ -7,8 +7,9 @@
  * start outside programs, namely Edge and the shell handler for web and mail links.
  */
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -104,14 +105,14 @@ namespace AlreNor
             // The marker holds the date of the last notice in yyyy-MM-dd form. A scheduled check
             // that finds today's date shows nothing, while --check-now always goes ahead.
             if(!now&&File.Exists(mark)&&File.ReadAllText(mark).Trim()==today)return 0;
-            var json=new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string,object>>(File.ReadAllText(snap,Encoding.UTF8));
-            var lines=new System.Collections.Generic.List<Tuple<int,string>>();
+            var json=new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(snap,Encoding.UTF8));
+            var lines=new List<Tuple<int,string>>();
             // The snapshot must have an "items" array whose objects carry "due" as yyyy-MM-dd,
             // "days" as the warning window and "t" as the title. Entries with a bad date are
             // skipped.
-            var items=json["items"] as System.Collections.ArrayList;if(items==null)return 0;
+            var items=json["items"] as ArrayList;if(items==null)return 0;
             foreach(var raw in items){
-                var item = raw as System.Collections.Generic.Dictionary<string,object>; if(item==null)continue;
+                var item = raw as Dictionary<string,object>; if(item==null)continue;
                 DateTime due;
                 if(!DateTime.TryParseExact(Convert.ToString(item["due"]),"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out due))continue;
                 // Days from today to the due date, negative when overdue. A bill due the day after

@@ -33,7 +33,7 @@ internal class HostForm:Form{
    // Saved bounds are used only if they meet the minimum size and overlap some screen's work area.
    // A window saved on a detached monitor therefore opens centred, and any read or parse failure
    // also falls back to centring.
-   if(r.Width>=MinimumSize.Width&&r.Height>=MinimumSize.Height&&Array.Exists(System.Windows.Forms.Screen.AllScreens,x=>x.WorkingArea.IntersectsWith(r))){StartPosition=FormStartPosition.Manual;Bounds=r;if(p.Length>4&&p[4]=="max")WindowState=FormWindowState.Maximized;}
+   if(r.Width>=MinimumSize.Width&&r.Height>=MinimumSize.Height&&Array.Exists(Screen.AllScreens,x=>x.WorkingArea.IntersectsWith(r))){StartPosition=FormStartPosition.Manual;Bounds=r;if(p.Length>4&&p[4]=="max")WindowState=FormWindowState.Maximized;}
   }catch{}
   FormClosing+=(s,e)=>{
    // When the window is maximized or minimized, RestoreBounds holds the normal rectangle, so the

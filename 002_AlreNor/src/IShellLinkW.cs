@@ -3,10 +3,8 @@
  * UTF-16 buffer up to a given capacity, and each setter takes a string marshalled as UTF-16.
  */
 using System;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
-using Microsoft.Win32;
 
 namespace AlreNor{
 [ComImport,Guid("00021401-0000-0000-C000-000000000046")] class ShellLinkObject{}
