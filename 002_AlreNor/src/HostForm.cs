@@ -10,6 +10,8 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -39,7 +41,7 @@ internal class HostForm:Form{
    // When the window is maximized or minimized, RestoreBounds holds the normal rectangle, so the
    // next start restores that and maximizes only because of the ",max" flag.
    try{var bounds=WindowState==FormWindowState.Normal?Bounds:RestoreBounds;
-    LocalPaths.Atomic(Place,System.Text.Encoding.UTF8.GetBytes(bounds.X+","+bounds.Y+","+bounds.Width+","+bounds.Height+(WindowState==FormWindowState.Maximized?",max":"")));
+    LocalPaths.Atomic(Place,Encoding.UTF8.GetBytes(bounds.X+","+bounds.Y+","+bounds.Width+","+bounds.Height+(WindowState==FormWindowState.Maximized?",max":"")));
    }catch{}
   };
   web=new WebView2{Dock=DockStyle.Fill,DefaultBackgroundColor=BackColor};Controls.Add(web);
@@ -49,7 +51,7 @@ internal class HostForm:Form{
   try{
    string dir=Path.GetDirectoryName(DomaHost.Exe);
    if(!File.Exists(Path.Combine(dir,"Doma-Smetki.html")))throw new FileNotFoundException("Недостига Doma-Smetki.html. Инсталирајте ја програмата повторно; зачуваната евиденција останува.");
-   string arch=System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture==System.Runtime.InteropServices.Architecture.Arm64?"arm64":(Environment.Is64BitProcess?"x64":"x86");
+   string arch=RuntimeInformation.ProcessArchitecture==Architecture.Arm64?"arm64":(Environment.Is64BitProcess?"x64":"x86");
    // A loader DLL in the architecture subfolder is used when present; otherwise the default loader
    // lookup applies.
    if(File.Exists(Path.Combine(dir,arch,"WebView2Loader.dll")))CoreWebView2Environment.SetLoaderDllFolderPath(Path.Combine(dir,arch));
@@ -67,7 +69,7 @@ internal class HostForm:Form{
    // Pages are served from the program folder through a virtual host, and Deny keeps other origins
    // from loading its files.
    core.SetVirtualHostNameToFolderMapping(DomaHost.Host,dir,CoreWebView2HostResourceAccessKind.Deny);
-   string adapter;using(var rd=new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("DomaWindowsAdapter"),System.Text.Encoding.UTF8))adapter=rd.ReadToEnd();
+   string adapter;using(var rd=new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("DomaWindowsAdapter"),Encoding.UTF8))adapter=rd.ReadToEnd();
    await core.AddScriptToExecuteOnDocumentCreatedAsync(adapter);
    core.WebMessageReceived+=OnMessage;
    core.DownloadStarting+=(s,e)=>{
@@ -102,7 +104,7 @@ internal class HostForm:Form{
   try{
    if(m.StartsWith("sync:")){
     // Text of 2,000,000 characters or more is dropped without notice.
-    string text=m.Substring(5);if(text.Length<2000000)LocalPaths.Atomic(Path.Combine(DomaHost.Data,"reminders.json"),System.Text.Encoding.UTF8.GetBytes(text));
+    string text=m.Substring(5);if(text.Length<2000000)LocalPaths.Atomic(Path.Combine(DomaHost.Data,"reminders.json"),Encoding.UTF8.GetBytes(text));
    }else if(m=="autostart:on"||m=="autostart:off"){
     DomaHost.SetAutostart(m=="autostart:on");
     // The reply reports the state read back after the change, not the requested one.
