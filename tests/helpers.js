@@ -35,7 +35,7 @@ function csharp(home, code) {
 }
 
 function runValue(home) {
-  return csharp(home, 'var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(AlreNor.LocalPaths.RunKey); print(k == null ? "" : k.GetValue("AlreNor") ?? "");');
+  return csharp(home, 'var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(AlreNor.LocalPaths.RunKey); print(k == null ? "" : k.GetValue(AlreNor.LocalPaths.RunName) ?? "");');
 }
 
 const sleep = ms => new Promise(r => setTimeout(r, ms));
@@ -65,4 +65,4 @@ function exited(child) {
   return new Promise(r => child.exitCode !== null ? r(child.exitCode) : child.on('exit', code => r(code)));
 }
 
-module.exports = { repo, setupExe, domaExe, newHome, env, root, mono, csharp, runValue, until, sleep, windows, pressReturn, exited };
+module.exports = { setupExe, domaExe, newHome, root, mono, csharp, runValue, until, pressReturn, exited };

@@ -22,8 +22,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        static string loaderFolder;
-        public static void SetLoaderDllFolderPath(string folderPath) { loaderFolder = folderPath; }
+        public static void SetLoaderDllFolderPath(string folderPath) { }
         public static string GetAvailableBrowserVersionString() { return typeof(CoreWebView2Environment).Assembly.GetName().Version + " (замена)"; }
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
         {
